@@ -26,7 +26,7 @@ public static class PhoneLinkClient
 			var nonce = PhoneLinkCrypto.NewNonce();
 			await conn.SendJsonAsync(new
 			{
-				type = "hello", v = 1, app, liVersion = "1.0.0",
+				type = "hello", proto = 1, app, liVersion = "1.0.0",
 				modules = new Dictionary<string, int> { ["webcam"] = 1 },
 				device = new { name = deviceName, model },
 				transport,
@@ -56,7 +56,7 @@ public static class PhoneLinkClient
 	public static async Task<LinkConnection> OpenChannelAsync(string host, int port, DeviceIdentity phone, string ch, string session, CancellationToken ct = default)
 	{
 		var conn = await Tls.ConnectAsync(host, port, phone, ct).ConfigureAwait(false);
-		await conn.SendJsonAsync(new { type = "open", channel = ch, session }, ct: ct).ConfigureAwait(false);
+		await conn.SendJsonAsync(new { type = "open", ch, session }, ct: ct).ConfigureAwait(false);
 		return conn;
 	}
 

@@ -6,21 +6,6 @@ using System.Text.Json;
 
 namespace PhoneLink.Core;
 
-public sealed class PhoneLinkHostOptions
-{
-    public required DeviceIdentity Identity { get; init; }
-    public required PinStore Pins { get; init; }
-    public required string PcName { get; init; }
-    /// <summary>Tries BasePort..BasePort+PortCount-1, first free wins.</summary>
-    public int BasePort { get; init; } = 18080;
-    public int PortCount { get; init; } = 3;
-    public bool AdvertiseMdns { get; init; } = true;
-    public bool LoopbackOnly { get; init; }
-    public IReadOnlyList<IPhoneLinkModule> Modules { get; init; } = [];
-    public TimeSpan InviteLifetime { get; init; } = TimeSpan.FromSeconds(PairingInvite.DefaultLifetimeSeconds);
-    public TimeSpan PairingTimeout { get; init; } = TimeSpan.FromSeconds(PhoneLinkProtocol.PairingWindowSeconds);
-}
-
 /// <summary>
 /// The PC side of the link. Listens for phones, runs the TLS and pairing handshake, and keeps
 /// per-peer contexts that modules attach to.

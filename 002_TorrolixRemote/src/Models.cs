@@ -2,6 +2,12 @@ namespace Torrolix.Remote;
 
 // ---------- Models ----------
 
+public sealed record NowPlayingInfo(string Title, string Artist, string App, bool Playing);
+
+public sealed record AppEntry(string Id, string Name);
+
+public sealed record RecentEntry(string Id, string Name, DateTimeOffset When);
+
 public sealed record WindowEntry(string Id, string Title, string App);
 
 public sealed record AudioAppEntry(string Id, string Name, int Level, bool Mute);

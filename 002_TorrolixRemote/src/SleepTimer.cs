@@ -1,5 +1,3 @@
-using Torrolix.PhoneLink;
-
 namespace Torrolix.Remote;
 
 /// <summary>One armed sleep timer: at <see cref="EndsAt"/> the host runs
