@@ -324,12 +324,15 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 // Modules that do not implement IPhoneLinkMessageHandler receive no messages, only
                 // connect and disconnect calls.
                 var module = _o.Modules.FirstOrDefault(m => m.CapabilityId == cap) as IPhoneLinkMessageHandler;
+                // Not awaited: a message that waits on the PC user (a power notice) must not stop
+                // this loop from reading the next one (power.cancel) or seeing the link drop.
                 if (module is not null)
-                {
-                    try { await module.OnMessageAsync(peer, t, msg, peer.Token).ConfigureAwait(false); }
-                    catch (Exception e) when (e is not OperationCanceledException)
-                    { PhoneLinkLog.Error(cap + " message " + t, e); }
-                }
+                    _ = Task.Run(async () =>
+                    {
+                        try { await module.OnMessageAsync(peer, t, msg, peer.Token).ConfigureAwait(false); }
+                        catch (Exception e) when (e is not OperationCanceledException)
+                        { PhoneLinkLog.Error(cap + " message " + t, e); }
+                    });
             }
         }
         catch (OperationCanceledException) { }

@@ -121,6 +121,12 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
         // The phone gets the full state at once, before any broadcast. Later broadcasts only reach
         // peers already in _peers, and this one was added just above.
         await peer.SendJsonAsync(StateMessage(), ct).ConfigureAwait(false);
+        // The rest of what the phone shows comes on connect too: a running sleep timer, what plays,
+        // and the foreground app, which the next poll then sends again.
+        if (CurrentTimer != null) BroadcastTimer();
+        try { await peer.SendJsonAsync(NowPlayingMessage(await _pc.NowPlayingAsync().ConfigureAwait(false)), ct).ConfigureAwait(false); }
+        catch (Exception e) when (e is not OperationCanceledException and not IOException) { PhoneLinkLog.Debug("now playing: " + e.Message); }
+        _lastForeground = "";
         EnsureForegroundPoll();
         Changed?.Invoke();
     }

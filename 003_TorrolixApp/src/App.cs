@@ -169,6 +169,8 @@ public sealed class App : Application
         Loc.Load(Path.Combine(AppContext.BaseDirectory, "localization", "ar.json"), s.Language);
         if (SystemParameters.HighContrast) Theme.ApplyHighContrast();
         else Theme.Apply(s.Theme == ThemeChoice.Dark || (s.Theme == ThemeChoice.System && Theme.WindowsIsDark));
+        // Windows' text size (Accessibility > Text size) is a percentage; unset means 100.
+        Theme.TextScale = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Accessibility", "TextScaleFactor", 100) is int pct ? pct / 100.0 : 1.0;
 
         // Class handlers can't be removed, so this is registered once. Later language changes
         // still apply to windows loaded afterward.

@@ -41,11 +41,11 @@ public static class Dialogs
     }
 
     /// <summary>Returns true only if the user actually confirmed.</summary>
-    public static bool Remove(Remote.Phone p, Window owner)
+    public static bool Remove(Phone p, Window owner)
         => Confirm("Remove " + p.Name + "?", "It won't be able to control this PC. To use it again, scan the code on Add a phone. Its activity on this PC is deleted too.",
             "Remove phone", "Remove phone", owner);
 
-    public static bool ConfirmClear(Remote.Phone p)
+    public static bool ConfirmClear(Phone p)
         => Confirm("Clear the activity of " + p.Name + "?", "The list of what this phone did on this PC is deleted. The phone stays paired.",
             "Clear activity", "Clear activity", Application.Current.MainWindow);
 
@@ -177,7 +177,7 @@ public static class Dialogs
 
         stack.Children.Add(Ui.T("Name on the phone", "Strong"));
         stack.Children.Add(name);
-        var err = Ui.T("", "Body", 13, color: "Error");
+        var err = Ui.T("", "Body", 13, fg: "Error");
         err.Visibility = Visibility.Collapsed;
         err.TextWrapping = TextWrapping.Wrap;
         stack.Children.Add(Ui.M(err, 0, 0, 0, 8));

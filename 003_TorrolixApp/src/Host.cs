@@ -268,13 +268,13 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
                 return new Phone(
                     Name: p.Name,
                     Model: l?.Model is { Length: > 0 } m ? m : p.Model,
-                    Online: l is not null,
+                    Connected: l is not null,
                     Link: l?.Link ?? "Wi‑Fi",
-                    When: l is not null ? "Now" : When(p.LastSeen),
+                    LastSeen: l is not null ? "Now" : When(p.LastSeen),
                     Pro: l?.Pro ?? false,
                     Paired: "Paired " + p.PairedAt.ToLocalTime().ToString("d MMM yyyy", Loc.Culture),
-                    Software: l is { AppVersion.Length: > 0 } a ? "Torrolix " + a.AppVersion : "Torrolix",
-                    Key: ShortKey(p.Fingerprint),
+                    AppVersion: l is { AppVersion.Length: > 0 } a ? "Torrolix " + a.AppVersion : "Torrolix",
+                    Fingerprint: ShortKey(p.Fingerprint),
                     Log: Module.Activity.Get(p.Fingerprint).Select(ToRow).ToArray(),
                     Id: p.Fingerprint);
             })
@@ -351,11 +351,11 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
     {
         var local = e.At.ToLocalTime();
         return new Activity(
-            When: local.Date == DateTime.Today ? local.ToString("HH:mm", Loc.Culture) : local.ToString("d MMM", Loc.Culture),
+            Time: local.Date == DateTime.Today ? local.ToString("HH:mm", Loc.Culture) : local.ToString("d MMM", Loc.Culture),
             Glyph: e.Glyph,
             What: e.What,
             Detail: e.Detail,
-            Result: e.Result,
+            Result: (Result)e.Result,
             ResultText: e.ResultText,
             Kind: e.Kind);
     }

@@ -39,7 +39,7 @@ public sealed class MainWindow : Window
     public MainWindow(Host host, Scenario? sample = null)
     {
         _host = host;
-        S = sample ?? host.Build();
+        S = sample ?? host.Build(0, 0);
         Title = "Torrolix";
         Width = 1180; Height = 760; MinWidth = 640; MinHeight = 520;
         SetResourceReference(BackgroundProperty, "BgBrush");

@@ -19,18 +19,18 @@ public static class Notices
             var b = new ToastContentBuilder();
             switch (kind)
             {
-                case NoticeKind.Control:
+                case NoticeKind.Connected:
                     // The whole line, phone name included, is passed to Loc.Tr.
                     b.AddText(Loc.Tr(phone + " is controlling this PC"))
                      .AddText("Torrolix · " + (detail ?? "Wi‑Fi"))
                      .AddButton(new ToastButton().SetContent(Loc.Tr("Pause all phones")).AddArgument("do", "pause"))
                      .AddButton(new ToastButton().SetContent(Loc.Tr("Open Torrolix")).AddArgument("do", "open"));
                     break;
-                case NoticeKind.Picture:
+                case NoticeKind.Screenshot:
                     b.AddText(Loc.Tr(phone + " took a screenshot of this PC"))
                      .AddText(Loc.Tr("Torrolix · one picture, sent to the phone"));
                     break;
-                case NoticeKind.Locked:
+                case NoticeKind.AutoLocked:
                     b.AddText(Loc.Tr("Torrolix locked this PC"))
                      .AddText(Loc.Tr(phone + " left, so the PC locked by itself."));
                     break;

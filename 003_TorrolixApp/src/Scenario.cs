@@ -75,13 +75,13 @@ public sealed class Scenario
         new("Galaxy A52s", "Samsung SM-A528B", true, "Wi‑Fi + Bluetooth", "Now", true, "Paired " + Day(17), "Torrolix 0.2.0", "7F3A 91C2 0B5E 44D8",
             [
                 new Activity("21:42", "\uE765", "Typed text", "Keyboard page", Result.Done, "Done"),
-                new Activity("21:40", "\uE71D", "Opened an app", "Google Chrome", Result.Done, "Done", ActivityKind.Open),
+                new Activity("21:40", "\uE71D", "Opened an app", "Google Chrome", Result.Done, "Done", ActivityKind.FilesApps),
                 new Activity("21:38", "\uE71B", "Sent a link", "youtube.com/watch?v=…", Result.Done, "Opened"),
                 new Activity("21:31", "\uE767", "PC volume", "35%", Result.Done, "Done"),
                 new Activity("21:20", "\uE7E8", "Shut down", "10 s notice shown", Result.Cancelled, "Cancelled at the PC", ActivityKind.Power),
                 new Activity("21:05", "\uE722", "Screenshot", "1 picture to the phone", Result.Done, "Sent"),
-                new Activity("20:58", "\uE8A5", "Recent file", "Q4 budget.xlsx", Result.Done, "Opened", ActivityKind.Open),
-                new Activity("20:50", "\uE8AB", "Window switcher", "Excel to the front", Result.Done, "Done", ActivityKind.Open),
+                new Activity("20:58", "\uE8A5", "Recent file", "Q4 budget.xlsx", Result.Done, "Opened", ActivityKind.FilesApps),
+                new Activity("20:50", "\uE8AB", "Window switcher", "Excel to the front", Result.Done, "Done", ActivityKind.FilesApps),
                 new Activity("20:47", "\uE756", "PC command", "Back up photos (allowed)", Result.Done, "Done"),
                 new Activity("20:30", "\uE77F", "Got PC clipboard", "38 characters", Result.Done, "Done"),
                 new Activity("19:12", "\uE7E8", "Sign out", "while control was paused", Result.Refused, "Refused · paused", ActivityKind.Power),
@@ -117,7 +117,7 @@ public sealed class Scenario
         s.Settings.Commands.AddRange([
             new PcCommand("c1", "Back up photos", Torrolix.Remote.CommandKind.Script, "D:\\Scripts\\backup-photos.ps1"),
             new("c2", "Open Projects", Torrolix.Remote.CommandKind.Folder, "D:\\Android Projects"),
-            new("c3", "Family calendar", Torrolix.Remote.CommandKind.Site, "https://calendar.google.com")]);
+            new("c3", "Family calendar", Torrolix.Remote.CommandKind.Website, "https://calendar.google.com")]);
         // The address is passed in so the same-network check quotes the PC address shown elsewhere
         // on the page.
         s.Checks = SampleChecks(fixProblem, s.Address);

@@ -177,8 +177,8 @@ public sealed class Tray : IDisposable
         int pixels = (int)Math.Round(16.0 * sys / 96.0);
         // The contrast the glyph wears is the taskbar's actual theme, not the app's.
         var contrast = TaskbarDark
-            ? System.Windows.Media.Color.FromRgb(0x1c, 0x1c, 0x1c)
-            : System.Windows.Media.Color.FromRgb(0xee, 0xee, 0xee);
+            ? System.Windows.Media.Color.FromRgb(0xee, 0xee, 0xee)
+            : System.Windows.Media.Color.FromRgb(0x1c, 0x1c, 0x1c);
         // The glyph is laid out at 16 DIPs, and the bitmap's DPI scales it to fill the pixel size.
         var glyph = Pages.TrayIcon(16, state, contrast, Theme.IsHighContrast);
         glyph.Measure(new System.Windows.Size(16, 16));

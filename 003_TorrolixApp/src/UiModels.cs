@@ -26,7 +26,7 @@ public sealed record Activity(string Time, string Glyph, string What,
 /// FixKey is what gets passed to IUiActions.Fix, while Fix is the text shown to the user.
 /// </summary>
 public sealed record Check(bool Ok, bool Warn, string Title, string Sub,
- string Fix, string FixKey);
+ string? Fix = null, string? FixKey = null);
 
 /// <summary>
 /// Actions that do nothing, for use where no connection is behind the interface.
