@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using PhoneLink.Core;
 
@@ -9,6 +11,8 @@ public sealed class LinkTests : IAsyncLifetime
     readonly string _dir = Directory.CreateTempSubdirectory("link").FullName;
     readonly CancellationTokenSource _cts = new(TimeSpan.FromSeconds(20));
     readonly ProbeModule _module = new();
+    /// <summary>The first pairing's end; raised after the pin is stored.</summary>
+    readonly TaskCompletionSource<PairingRequest> _finished = new();
     PhoneLinkHost _host = null!;
 
     public async Task InitializeAsync()
@@ -21,6 +25,7 @@ public sealed class LinkTests : IAsyncLifetime
             PcName = "Test PC",
             BasePort = 0, PortCount = 1, LoopbackOnly = true, AdvertiseMdns = false,
         });
+        _host.PairingFinished += r => _finished.TrySetResult(r);
         await _host.StartAsync();
     }
 
@@ -59,6 +64,7 @@ public sealed class LinkTests : IAsyncLifetime
             Assert.Equal("pair.ok", LinkConnection.TypeOf(await PairReply(s)));
             Assert.Equal(_host.Identity.Fingerprint, s.PcFingerprint);
         }
+        Assert.Equal(PairingOutcome.Paired, (await _finished.Task.WaitAsync(_cts.Token)).Outcome);
         Assert.True(_host.Pins.IsPinned(phone.Fingerprint));
 
         await using var again = await Connect(phone);
@@ -79,6 +85,7 @@ public sealed class LinkTests : IAsyncLifetime
             await s.Connection.SendJsonAsync(new { type = "pair.token", token = invite.Token }, ct: _cts.Token);
             Assert.Equal("pair.ok", LinkConnection.TypeOf(await PairReply(s)));
         }
+        await _finished.Task.WaitAsync(_cts.Token);
         Assert.True(_host.Pins.IsPinned(first.Fingerprint));
         Assert.NotEqual(invite.Token, _host.CurrentInvite!.Token);
 
@@ -93,15 +100,13 @@ public sealed class LinkTests : IAsyncLifetime
     [Fact]
     public async Task Confirm_with_the_pairing_window_closed_is_rejected()
     {
-        var finished = new TaskCompletionSource<PairingRequest>();
-        _host.PairingFinished += r => finished.TrySetResult(r);
         using var phone = Phone("phone");
         await using var s = await Connect(phone);
 
         await s.Connection.SendJsonAsync(new { type = "pair.confirm" }, ct: _cts.Token);
         var fail = await PairReply(s);
         Assert.Equal("rejected", fail.GetProperty("reason").GetString());
-        Assert.Equal(PairingOutcome.Rejected, (await finished.Task.WaitAsync(_cts.Token)).Outcome);
+        Assert.Equal(PairingOutcome.Rejected, (await _finished.Task.WaitAsync(_cts.Token)).Outcome);
         Assert.False(_host.Pins.IsPinned(phone.Fingerprint));
     }
 
@@ -123,6 +128,37 @@ public sealed class LinkTests : IAsyncLifetime
         Assert.Equal(40, frame.Type);
         Assert.Equal(new byte[] { 1, 2, 3 }, frame.Payload.ToArray());
         Assert.Equal(1, _module.Channels);
+    }
+
+    [Fact]
+    public async Task Unpair_drops_the_pin_and_closes_the_link()
+    {
+        using var phone = Phone("phone");
+        _host.Pins.Pin(new PinnedDevice { Fingerprint = phone.Fingerprint, Name = "Test phone" });
+        var connected = new TaskCompletionSource();
+        _host.PeerConnected += _ => connected.TrySetResult();
+        await using var s = await Connect(phone);
+        await connected.Task.WaitAsync(_cts.Token);
+
+        _host.Unpair(phone.Fingerprint);
+        Assert.False(_host.Pins.IsPinned(phone.Fingerprint));
+        await Assert.ThrowsAsync<IOException>(() => PhoneLinkClient.WaitForAsync(s.Connection, _ => true, _cts.Token));
+    }
+
+    [Fact]
+    public async Task A_taken_port_moves_the_host_to_the_next_one()
+    {
+        var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        int port = ((IPEndPoint)taken.LocalEndpoint).Port;
+        await using var next = new PhoneLinkHost(new PhoneLinkHostOptions
+        {
+            Identity = _host.Identity, Pins = _host.Pins,
+            BasePort = port, PortCount = 2, LoopbackOnly = true, AdvertiseMdns = false,
+        });
+        await next.StartAsync();
+        Assert.Equal(port + 1, next.Port);
+        taken.Stop();
     }
 
     [Fact]
