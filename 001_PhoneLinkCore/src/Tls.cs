@@ -11,13 +11,11 @@ namespace PhoneLink.Core;
 /// </summary>
 public static class Tls
 {
-	public static async Task<LinkConnection> ConnectAsync(string host, int port, DeviceIdentity identity, CancellationToken ct = default)
+	public static Task<LinkConnection> ConnectAsync(string host, int port, DeviceIdentity identity, CancellationToken ct = default)
 	{
 		var tcp = new TcpClient();
-		try
+		return SecureAsync(tcp, async ssl =>
 		{
-			await tcp.ConnectAsync(host, port, ct).ConfigureAwait(false);
-			var ssl = new SslStream(tcp.GetStream(), false);
 			await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
 			{
 				TargetHost = "phonelink",
@@ -26,27 +24,26 @@ public static class Tls
 				LocalCertificateSelectionCallback = (_, _, _, _, _) => identity.Certificate,
 				RemoteCertificateValidationCallback = (_, cert, _, _) => cert is not null,
 			}, ct).ConfigureAwait(false);
-			return Wrap(ssl, tcp);
-		}
-		catch
-		{
-			tcp.Dispose();
-			throw;
-		}
+		}, () => tcp.ConnectAsync(host, port, ct));
 	}
 
-	public static async Task<LinkConnection> AcceptAsync(TcpClient tcp, DeviceIdentity identity, CancellationToken ct = default)
+	public static Task<LinkConnection> AcceptAsync(TcpClient tcp, DeviceIdentity identity, CancellationToken ct = default) =>
+		SecureAsync(tcp, ssl => ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
+		{
+			ServerCertificate = identity.Certificate,
+			ClientCertificateRequired = true,
+			RemoteCertificateValidationCallback = (_, cert, _, _) => cert is not null,
+		}, ct));
+
+	/// <summary>Connects if asked, runs the handshake, and closes the socket when either fails.</summary>
+	private static async Task<LinkConnection> SecureAsync(TcpClient tcp, Func<SslStream, Task> handshake, Func<ValueTask>? connect = null)
 	{
 		try
 		{
+			if (connect is not null) await connect().ConfigureAwait(false);
 			var ssl = new SslStream(tcp.GetStream(), false);
-			await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
-			{
-				ServerCertificate = identity.Certificate,
-				ClientCertificateRequired = true,
-				RemoteCertificateValidationCallback = (_, cert, _, _) => cert is not null,
-			}, ct).ConfigureAwait(false);
-			return Wrap(ssl, tcp);
+			await handshake(ssl).ConfigureAwait(false);
+			return new LinkConnection(ssl, ssl.RemoteCertificate!.GetRawCertData(), tcp.Client.RemoteEndPoint as IPEndPoint, tcp);
 		}
 		catch
 		{
@@ -54,7 +51,4 @@ public static class Tls
 			throw;
 		}
 	}
-
-	private static LinkConnection Wrap(SslStream ssl, TcpClient tcp) =>
-		new(ssl, ssl.RemoteCertificate!.GetRawCertData(), tcp.Client.RemoteEndPoint as IPEndPoint, tcp);
 }
