@@ -170,10 +170,10 @@ public sealed class MainWindow : Window
     private void TickRenew()
     {
         if (Page != "add" || _host is null) return;
-        // Under a second left counts as expired; the refresh rebuilds the page and the host build
-        // can issue a new code.
+        // Under a second left counts as expired; a new code is made here, and its InviteChanged has
+        // the host rebuild the page with it.
         if (_host.Link.IsListening && _host.Link.CurrentInvite.Expires - DateTimeOffset.UtcNow
-           < TimeSpan.FromSeconds(1)) { Refresh(); return; }
+           < TimeSpan.FromSeconds(1)) { _host.Link.RenewInvite(); return; }
         // Only the hint text is updated here, so the page is not rebuilt every second.
         if (FindName(_root, "RenewText") is TextBlock rt && _host.Link.IsListening)
             rt.Text = Loc.Tr("Waiting for a phone… code renews in "
