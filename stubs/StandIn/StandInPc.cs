@@ -1,7 +1,5 @@
 // Stand-in for the Windows PC (WindowsPc, SendInputSink) and its on-screen UI (the app's IPcUi):
 // the PC's state kept in memory, each action printed, so the console shows what the phone did.
-using System.Net.NetworkInformation;
-using PhoneLink.Core;
 using Torrolix.Remote;
 
 namespace StandIn;
@@ -142,13 +140,11 @@ public sealed class StandInPc(TextWriter? output = null, TimeProvider? time = nu
         Say($"PC: keep awake {(on ? "on" : "off")}");
     }
 
-    // A real folder of this machine: folders first, then files with their size.
+    // A real folder of this machine, listed as the Windows PC lists it.
     public IReadOnlyList<FolderEntry> Browse(string path)
     {
         Say($"PC: browse {path}");
-        var dir = new DirectoryInfo(path);
-        return [.. dir.EnumerateDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase).Select(d => new FolderEntry(d.Name, true, 0)),
-                .. dir.EnumerateFiles().OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase).Select(f => new FolderEntry(f.Name, false, f.Length))];
+        return WindowsPc.ListFolder(path);
     }
 
     // Opening records the file, so it shows first in Recent.
@@ -217,16 +213,8 @@ public sealed class StandInPc(TextWriter? output = null, TimeProvider? time = nu
         return [.. j];
     }
 
-    // The adapter that carries the address the invite names; wake-on-LAN is likely over a cable.
-    public NetInfo Net()
-    {
-        var ip = PairingInvite.BestLocalAddress();
-        var nic = ip is null ? null : NetworkInterface.GetAllNetworkInterfaces()
-            .FirstOrDefault(n => n.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(ip)));
-        return nic is null ? new NetInfo("", false)
-            : new NetInfo(BitConverter.ToString(nic.GetPhysicalAddress().GetAddressBytes()).Replace('-', ':'),
-                nic.NetworkInterfaceType == NetworkInterfaceType.Ethernet);
-    }
+    // This machine's adapter, found as the Windows PC finds it.
+    public NetInfo Net() => WindowsPc.LocalNet();
 
     // ---- IInputSink ----
 

@@ -34,34 +34,35 @@ public static class StandInPhone
         }
 
         var nonce = PhoneLinkCrypto.NewNonce();
-        await conn.SendJsonAsync(new
+        try
         {
-            type = "hello", proto = 1, app = "torrolix", liVersion = "1.0.0",
-            modules = new Dictionary<string, int> { ["remote"] = 1 },
-            device = new { name, model = "Stand-in" },
-            transport = "wifi", nonce = Base64Url.Encode(nonce),
-            remote = new { pro = false },
-        });
-        if (await NextJsonAsync(conn) is not { } hello) { output.WriteLine("The PC closed the link"); return 1; }
-        output.WriteLine("PC> " + hello.GetRawText());
-
-        if (!(hello.TryGetProperty("paired", out var paired) && paired.ValueKind == JsonValueKind.True))
-        {
-            if (invite.TryGetValue("t", out var token)) await conn.SendJsonAsync(new { type = "pair.token", token });
-            else
+            await conn.SendJsonAsync(new
             {
-                var pcNonce = Base64Url.Decode(hello.GetProperty("nonce").GetString()!);
-                var code = PhoneLinkCrypto.ComputeSas(conn.RemoteCertDer, identity.CertDer, pcNonce, nonce);
-                output.WriteLine($"Code: {PhoneLinkCrypto.FormatSas(code)} (approve it on the PC if it shows the same)");
-                await conn.SendJsonAsync(new { type = "pair.confirm" });
+                type = "hello", proto = 1, app = "torrolix", liVersion = "1.0.0",
+                modules = new Dictionary<string, int> { ["remote"] = 1 },
+                device = new { name, model = "Stand-in" },
+                transport = "wifi", nonce = Base64Url.Encode(nonce),
+                remote = new { pro = false },
+            });
+            var hello = await PhoneLinkClient.WaitForAsync(conn, t => t == "hello", CancellationToken.None);
+            output.WriteLine("PC> " + hello.GetRawText());
+
+            if (!(hello.TryGetProperty("paired", out var paired) && paired.ValueKind == JsonValueKind.True))
+            {
+                if (invite.TryGetValue("t", out var token)) await conn.SendJsonAsync(new { type = "pair.token", token });
+                else
+                {
+                    var pcNonce = Base64Url.Decode(hello.GetProperty("nonce").GetString()!);
+                    var code = PhoneLinkCrypto.ComputeSas(conn.RemoteCertDer, identity.CertDer, pcNonce, nonce);
+                    output.WriteLine($"Code: {PhoneLinkCrypto.FormatSas(code)} (approve it on the PC if it shows the same)");
+                    await conn.SendJsonAsync(new { type = "pair.confirm" });
+                }
+                var outcome = await PhoneLinkClient.WaitForAsync(conn, t => t is "pair.ok" or "pair.fail", CancellationToken.None);
+                output.WriteLine(LinkConnection.TypeOf(outcome) == "pair.ok" ? "pair.ok" : "pair.fail: " + outcome.GetProperty("reason"));
+                if (LinkConnection.TypeOf(outcome) != "pair.ok") return 1;
             }
-            JsonElement? result;
-            do result = await NextJsonAsync(conn);
-            while (result is { } r && LinkConnection.TypeOf(r) is not ("pair.ok" or "pair.fail"));
-            if (result is not { } outcome) { output.WriteLine("The PC closed the link"); return 1; }
-            output.WriteLine(LinkConnection.TypeOf(outcome) == "pair.ok" ? "pair.ok" : "pair.fail: " + outcome.GetProperty("reason"));
-            if (LinkConnection.TypeOf(outcome) != "pair.ok") return 1;
         }
+        catch (IOException) { output.WriteLine("The PC closed the link"); return 1; }
 
         using var stop = new CancellationTokenSource();
         _ = conn.RunKeepAliveAsync(stop.Token);
@@ -139,20 +140,9 @@ public static class StandInPhone
         // The "remote.input" channel is a second connection, opened on first use.
         async Task FrameAsync(byte type, byte[] payload)
         {
-            if (channel is null)
-            {
-                channel = await Tls.ConnectAsync(host, p, identity);
-                await channel.SendJsonAsync(new { type = "open", ch = "remote.input", session = "" });
-            }
+            channel ??= await PhoneLinkClient.OpenChannelAsync(host, p, identity, "remote.input", "");
             await channel.SendAsync(2, type, payload);
         }
-    }
-
-    static async Task<JsonElement?> NextJsonAsync(LinkConnection conn)
-    {
-        while (await conn.ReadAsync() is { } f)
-            if (f.Type == FrameType.Json) return LinkConnection.ParseJson(f.Payload);
-        return null;
     }
 
     // Numbers and true/false as JSON values, the rest as text.

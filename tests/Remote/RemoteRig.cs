@@ -107,12 +107,7 @@ public sealed class TestPhone(RemoteRig rig, DeviceIdentity id, LinkConnection c
     }
 
     /// <summary>The "remote.input" data channel.</summary>
-    public async Task<LinkConnection> Input()
-    {
-        var ch = await Tls.ConnectAsync("127.0.0.1", rig.Host.Port, id);
-        await ch.SendJsonAsync(new { type = "open", ch = "remote.input", session = "" });
-        return ch;
-    }
+    public Task<LinkConnection> Input() => PhoneLinkClient.OpenChannelAsync("127.0.0.1", rig.Host.Port, id, "remote.input", "");
 
     public async ValueTask DisposeAsync()
     {
