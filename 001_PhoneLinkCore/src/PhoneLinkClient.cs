@@ -51,12 +51,14 @@ public static class PhoneLinkClient
 	}
 
 	/// <summary>
-	/// No reply is read. The caller owns the returned connection and must dispose it.
+	/// No reply is read. The caller owns the returned connection and must dispose it; if the open
+	/// message fails to send, the connection is disposed here.
 	/// </summary>
 	public static async Task<LinkConnection> OpenChannelAsync(string host, int port, DeviceIdentity phone, string ch, string session, CancellationToken ct = default)
 	{
 		var conn = await Tls.ConnectAsync(host, port, phone, ct).ConfigureAwait(false);
-		await conn.SendJsonAsync(new { type = "open", ch, session }, ct: ct).ConfigureAwait(false);
+		try { await conn.SendJsonAsync(new { type = "open", ch, session }, ct: ct).ConfigureAwait(false); }
+		catch { await conn.DisposeAsync().ConfigureAwait(false); throw; }
 		return conn;
 	}
 

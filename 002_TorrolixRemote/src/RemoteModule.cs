@@ -42,6 +42,7 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
     readonly object _laserGate = new();
     string? _laserOwner;                          // whose laser is on screen
 
+    readonly object _foregroundGate = new();
     Timer? _foregroundPoll;
     string _lastForeground = "";
 
@@ -145,7 +146,8 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
         if (_peers.IsEmpty)
         {
             _pc.SetAwake(false);
-            _foregroundPoll?.Dispose(); _foregroundPoll = null;
+            // Checked again under the gate: a phone that connected meanwhile keeps the poll.
+            lock (_foregroundGate) if (_peers.IsEmpty) { _foregroundPoll?.Dispose(); _foregroundPoll = null; }
             ScheduleAutoLock(peer.Name);
         }
         Changed?.Invoke();
@@ -791,8 +793,8 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
 
     void EnsureForegroundPoll()
     {
-        if (_foregroundPoll != null) return;
-        _foregroundPoll = new Timer(_ =>
+        // Under the gate, so two phones connecting at once start one poll, not two.
+        lock (_foregroundGate) _foregroundPoll ??= new Timer(_ =>
         {
             try
             {

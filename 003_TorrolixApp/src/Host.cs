@@ -229,7 +229,8 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
             if (!ReferenceEquals(_pairing, r)) return;
             _pairing = null; _pairFp = ""; _pairCodeRaw = ""; _pairPcApproved = false;
             if (r.Outcome == PairingOutcome.Paired) { _pairStep = PairStep.Done; _pairedName = r.DeviceName; NewlyPaired = r.Fingerprint; }
-            else
+            // A request queued behind this one is shown next, whatever this one's outcome; with none
+            // left, a paired phone keeps the Done screen.
             {
                 // Skip anything that was settled or cancelled while we waited, and only show the
                 // next one while the window is still open.
@@ -238,9 +239,9 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
                 // those are dropped rather than shown.
                 while (_pairQueue.TryDequeue(out var q)) { if (q.Outcome is not null || q.IsCanceled) continue; next = q; break; }
                 // If the window has closed, the dequeued request is neither shown nor cancelled
-                // here, and the step falls back to Waiting.
+                // here, and the step falls back to Waiting, or stays on Done.
                 if (next is not null && Link.PairingWindowOpen) { _pairing = next; _pairStep = PairStep.Code; _pairFp = next.Fingerprint; _pairCodeRaw = next.Code; _pairPcApproved = false; }
-                else _pairStep = PairStep.Waiting;
+                else if (r.Outcome != PairingOutcome.Paired) _pairStep = PairStep.Waiting;
             }
         }
         Raise();
@@ -439,7 +440,7 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
     private static (string? cat, bool isPrivate) NetworkCategory()
     {
         object? mgr = null, conns = null;
-        (string? cat, bool isPrivate)? found = null;
+        (string? cat, bool isPrivate)? found = null, virt = null;
         try
         {
             var t = Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"));
@@ -460,13 +461,13 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
                         if (name.Contains("vEthernet", StringComparison.OrdinalIgnoreCase)
                             || name.Contains("WSL", StringComparison.OrdinalIgnoreCase)
                             || name.Contains("Unidentified", StringComparison.OrdinalIgnoreCase))
-                            found ??= (name, priv); // virtual adapter — keep as a fallback only
+                            virt ??= (name, priv);  // virtual adapter — keep as a fallback only
                         else if (priv) return (name, true);   // a real Private/Domain network — done
                         else found ??= (name, false);         // a real Public network — remember it
                     }
                     finally { if (c != null && Marshal.IsComObject(c)) Marshal.FinalReleaseComObject(c); }
                 }
-                if (found != null) return found.Value;        // some connected, none Private
+                if ((found ?? virt) is { } f) return f;       // some connected, none real and Private
             }
         }
         catch (Exception ex) { PhoneLinkLog.Debug("network category: " + ex.Message); } // fall through to the no-network answer

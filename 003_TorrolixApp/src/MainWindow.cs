@@ -72,9 +72,9 @@ public sealed class MainWindow : Window
             // 880 and goes compact.
             bool c = e.NewSize.Width / Theme.TextScale < 900;
             // Renders again when compact mode flips or the width changes by more than 1, so
-            // content widths follow resizing.
+            // content widths follow resizing; scroll position and focus are kept.
             if (c != _compact || Math.Abs(e.NewSize.Width - e.PreviousSize.Width) > 1)
-            { _compact = c; Render(); }
+            { _compact = c; Render(keepState: true); }
         };
         KeyDown += OnKey;
         if (_host is not null)

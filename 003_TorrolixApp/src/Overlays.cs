@@ -25,8 +25,8 @@ public static class Overlays
     public static event Action? Changed;
 
     /// <summary>
-    /// Counts down and returns true when the seconds are up, false if the notice's Cancel is clicked or
-    /// <paramref name="ct"/> fires first.
+    /// Counts down and returns true when the seconds are up, false if the notice's Cancel is clicked,
+    /// the notice is closed (CloseAll) or <paramref name="ct"/> fires first.
     /// </summary>
     public static async Task<bool> PowerNotice(string phone, PowerAction action, int seconds, CancellationToken ct)
     {
@@ -40,6 +40,7 @@ public static class Overlays
         // TrySetResult keeps whichever outcome comes first: Cancel, the token or the count
         // reaching zero.
         n.CancelClicked += () => done.TrySetResult(false);
+        n.Closed += (_, _) => done.TrySetResult(false);
         DispatcherTimer tick = new() { Interval = TimeSpan.FromSeconds(1) };
         tick.Tick += (_, _) =>
         {
@@ -116,7 +117,8 @@ public static class Overlays
         _chipTick?.Stop();
         _chip?.Close();
         _chip = null;
-        // _notice is not cleared here; the finally in PowerNotice clears it once its await ends.
+        // _notice is not cleared here; closing it ends its countdown as cancelled, and the finally
+        // in PowerNotice clears it.
         _notice?.Close();
     }
 }

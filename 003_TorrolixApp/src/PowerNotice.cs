@@ -87,7 +87,7 @@ public sealed class PowerNotice : Window
         _bar = new ProgressBar { Height = 4, Minimum = 0, Maximum = total, Value = total - secondsLeft, BorderThickness = new Thickness(0) };
         _bar.SetResourceReference(ForegroundProperty, "WarnBrush");
         _bar.SetResourceReference(BackgroundProperty, "LineBrush");
-        AutomationProperties.SetName(_bar, Loc.Tr("Time left"));
+        AutomationProperties.SetName(_bar, Loc.Tr("Time passed"));
         body.Children.Add(_bar);
 
         var row = Ui.Row(Ui.Btn(CancelLabel(action), "Primary", null, () => CancelClicked?.Invoke()));

@@ -82,7 +82,8 @@ static public class Shots
             {
                 var rc = new Rect(0, 0, el.ActualWidth * sc.ScaleX, el.ActualHeight * sc.ScaleY);
                 if (desk) dc.DrawRectangle(new SolidColorBrush(Theme.IsDark ? Color.FromRgb(35, 42, 54) : Color.FromRgb(159, 180, 201)), null, rc);
-                dc.DrawRectangle(new VisualBrush(el) { Stretch = Stretch.Fill, ViewboxUnits = BrushMappingMode.Absolute, Viewbox = rc }, null, rc);
+                // The brush sees the element unscaled, so its own box is stretched over the scaled one.
+                dc.DrawRectangle(new VisualBrush(el) { Stretch = Stretch.Fill, ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, el.ActualWidth, el.ActualHeight) }, null, rc);
             }
             bmp.Render(v);
         }

@@ -97,9 +97,11 @@ public sealed class TrayFlyout : Window
         host.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
         Content = host;
         FontFamily = (System.Windows.Media.FontFamily)FindResource("UiFont");
-        // Checks IsVisible so a flyout already closing is not closed a second time when it loses
-        // focus.
-        Deactivated += (_, _) => { if (IsVisible && !NoAutoClose) Close(); };
+        // A flyout already closing (still visible while it closes) is not closed a second time
+        // when it loses focus.
+        bool closing = false;
+        Closing += (_, _) => closing = true;
+        Deactivated += (_, _) => { if (IsVisible && !closing && !NoAutoClose) Close(); };
         KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) Close(); };
     }
 }
