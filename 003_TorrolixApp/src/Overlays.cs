@@ -37,8 +37,8 @@ public static class Overlays
         // tenth tick completes with true.
         int left = seconds;
         var n = new PowerNotice(phone, action, seconds, left);
-        // TrySetResult keeps whichever outcome comes first: Cancel, the token or the count
-        // reaching zero.
+        // TrySetResult keeps whichever outcome comes first: Cancel, the notice closing, the token
+        // or the count reaching zero.
         n.CancelClicked += () => done.TrySetResult(false);
         n.Closed += (_, _) => done.TrySetResult(false);
         DispatcherTimer tick = new() { Interval = TimeSpan.FromSeconds(1) };
