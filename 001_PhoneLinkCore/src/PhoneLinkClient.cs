@@ -63,7 +63,7 @@ public static class PhoneLinkClient
 	}
 
 	/// <summary>
-	/// Skips frames whose Type is not 1 and messages whose type fails the match. Throws IOException
+	/// Skips frames that are not JSON and messages whose type fails the match. Throws IOException
 	/// if the link closes, and waits with no limit other than ct.
 	/// </summary>
 	public static async Task<JsonElement> WaitForAsync(LinkConnection conn, System.Func<string, bool> match, CancellationToken ct)
@@ -71,7 +71,7 @@ public static class PhoneLinkClient
 		while (true)
 		{
 			var f = await conn.ReadAsync(ct).ConfigureAwait(false) ?? throw new IOException("Link closed");
-			if (f.Type != 1) continue;
+			if (f.Type != FrameType.Json) continue;
 			var j = LinkConnection.ParseJson(f.Payload);
 			var t = LinkConnection.TypeOf(j);
 			if (t is not null && match(t)) return j;

@@ -12,7 +12,7 @@ namespace PhoneLink.Core;
 /// </summary>
 public sealed class PhoneLinkHost : IAsyncDisposable
 {
-    private readonly PhoneLinkHostOptions _o;
+    private readonly PhoneLinkHostOptions _options;
     private TcpListener? _listener;
     private MdnsAdvertiser? _mdns;
     private PairingInvite? _invite;
@@ -20,11 +20,11 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly object _inviteGate = new();
 
-    public PhoneLinkHost(PhoneLinkHostOptions options) => _o = options;
+    public PhoneLinkHost(PhoneLinkHostOptions options) => _options = options;
 
-    public DeviceIdentity Identity => _o.Identity;
-    public PinStore Pins => _o.Pins;
-    public string PcName => _o.PcName;
+    public DeviceIdentity Identity => _options.Identity;
+    public PinStore Pins => _options.Pins;
+    public string PcName => _options.PcName;
     public int Port { get; private set; }
     public bool IsListening => _listener is not null;
     public bool IsAdvertising => _mdns?.IsRunning ?? false;
@@ -42,21 +42,21 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     /// <summary>
     /// Comma-separated capability ids of the configured modules, advertised over mDNS.
     /// </summary>
-    public string CapsCsv => string.Join(",", _o.Modules.Select(m => m.CapabilityId));
+    public string CapsCsv => string.Join(",", _options.Modules.Select(m => m.CapabilityId));
 
     public Task StartAsync()
     {
         Exception? bindException = null;
-        for (int i = 0; i < _o.PortCount; i++)
+        for (int i = 0; i < _options.PortCount; i++)
         {
-            int candidate = _o.BasePort + i;
+            int candidate = _options.BasePort + i;
             try
             {
-                var l = _o.LoopbackOnly
+                var l = _options.LoopbackOnly
                     ? new TcpListener(IPAddress.Loopback, candidate)
                     : new TcpListener(IPAddress.IPv6Any, candidate);
                 // DualMode on the IPv6 any-address socket also accepts IPv4 clients.
-                if (!_o.LoopbackOnly) l.Server.DualMode = true;
+                if (!_options.LoopbackOnly) l.Server.DualMode = true;
                 // Exclusive use makes another process's bind on the same port fail, so the next
                 // port is tried instead.
                 l.ExclusiveAddressUse = true;
@@ -75,18 +75,18 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         // Throws when PortCount is 0 or below, and also when every port in the range is busy; the
         // last bind error is attached.
         if (_listener is null)
-            throw new IOException($"No free port in {_o.BasePort}-{_o.BasePort + _o.PortCount - 1}", bindException);
+            throw new IOException($"No free port in {_options.BasePort}-{_options.BasePort + _options.PortCount - 1}", bindException);
 
-        PhoneLinkLog.Info($"Listening on {Port} as {_o.PcName} ({_o.Identity.ShortId}), caps={CapsCsv}");
+        PhoneLinkLog.Info($"Listening on {Port} as {_options.PcName} ({_options.Identity.ShortId}), caps={CapsCsv}");
 
-        if (_o.AdvertiseMdns)
+        if (_options.AdvertiseMdns)
         {
             try
             {
                 _mdns = new MdnsAdvertiser();
-                _mdns.Start(_o.PcName, Port, new()
+                _mdns.Start(_options.PcName, Port, new()
                 {
-                    ["id"] = _o.Identity.ShortId, ["name"] = _o.PcName, ["v"] = "1", ["caps"] = CapsCsv,
+                    ["id"] = _options.Identity.ShortId, ["name"] = _options.PcName, ["v"] = "1", ["caps"] = CapsCsv,
                 });
             }
             catch (Exception e) { PhoneLinkLog.Error("mDNS advertise failed", e); }
@@ -135,8 +135,8 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         var addr = PairingInvite.BestLocalAddress()?.ToString() ?? "127.0.0.1";
         // 16 random bytes give a 22-character base64url token.
         var token = Base64Url.Encode(RandomNumberGenerator.GetBytes(16));
-        _invite = new PairingInvite(addr, Port, _o.Identity.Fingerprint, token, _o.PcName,
-            DateTimeOffset.UtcNow + _o.InviteLifetime);
+        _invite = new PairingInvite(addr, Port, _options.Identity.Fingerprint, token, _options.PcName,
+            DateTimeOffset.UtcNow + _options.InviteLifetime);
         return _invite;
     }
 
@@ -167,7 +167,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
     public void Unpair(string fingerprint)
     {
-        _o.Pins.Unpin(fingerprint);
+        _options.Pins.Unpin(fingerprint);
         Disconnect(fingerprint);
     }
 
@@ -188,7 +188,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     {
         var remote = tcp.Client.RemoteEndPoint;
         LinkConnection conn;
-        try { conn = await Tls.AcceptAsync(tcp, _o.Identity, ct).ConfigureAwait(false); }
+        try { conn = await Tls.AcceptAsync(tcp, _options.Identity, ct).ConfigureAwait(false); }
         catch (Exception e)
         {
             PhoneLinkLog.Debug($"TLS failed from {remote}: {e.GetType().Name} {e.Message}");
@@ -247,15 +247,15 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
         var fp = conn.RemoteFingerprint;
         var pcNonce = PhoneLinkCrypto.NewNonce();
-        bool paired = _o.Pins.IsPinned(fp);
+        bool paired = _options.Pins.IsPinned(fp);
 
         // hello: identity + which modules this host has + whether pairing is needed.
-        var caps = _o.Modules.ToDictionary(m => m.CapabilityId, m => m.ProtocolVersion);
+        var caps = _options.Modules.ToDictionary(m => m.CapabilityId, m => m.ProtocolVersion);
         await conn.SendJsonAsync(new
         {
             t = "hello",
             proto = 1,
-            host = new { name = _o.PcName, id = _o.Identity.ShortId },
+            host = new { name = _options.PcName, id = _options.Identity.ShortId },
             caps,
             nonce = Base64Url.Encode(pcNonce),
             paired,
@@ -271,7 +271,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         {
             // The short code is derived from both certificates and both nonces, so both sides can
             // show it and the user can compare them.
-            var sas = PhoneLinkCrypto.ComputeSas(_o.Identity.CertDer, conn.RemoteCertDer, pcNonce, phoneNonce);
+            var sas = PhoneLinkCrypto.ComputeSas(_options.Identity.CertDer, conn.RemoteCertDer, pcNonce, phoneNonce);
             var outcome = await RunPairingAsync(conn, peer, sas, linkCts.Token).ConfigureAwait(false);
             // On failure the keep-alive is stopped; the connection itself is disposed by
             // HandleConnectionAsync.
@@ -280,7 +280,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         }
         else
         {
-            _o.Pins.Touch(fp, peer.Name);
+            _options.Pins.Touch(fp, peer.Name);
         }
 
         // A reconnecting phone replaces its earlier session; the old context is disconnected
@@ -292,7 +292,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         try
         {
             PeerConnected?.Invoke(peer);
-            foreach (var m in _o.Modules.Where(m => peer.HasCap(m.CapabilityId)))
+            foreach (var m in _options.Modules.Where(m => peer.HasCap(m.CapabilityId)))
             {
                 try { await m.OnPeerConnectedAsync(peer, peer.Token).ConfigureAwait(false); }
                 catch (Exception e) { PhoneLinkLog.Error(m.CapabilityId + ".OnPeerConnected", e); }
@@ -323,7 +323,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 var cap = dot > 0 ? t[..dot] : t;
                 // Modules that do not implement IPhoneLinkMessageHandler receive no messages, only
                 // connect and disconnect calls.
-                var module = _o.Modules.FirstOrDefault(m => m.CapabilityId == cap) as IPhoneLinkMessageHandler;
+                var module = _options.Modules.FirstOrDefault(m => m.CapabilityId == cap) as IPhoneLinkMessageHandler;
                 // Not awaited: a message that waits on the PC user (a power notice) must not stop
                 // this loop from reading the next one (power.cancel) or seeing the link drop.
                 if (module is not null)
@@ -342,7 +342,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             peer.Disconnect();
             // Only drop the entry if it's still ours; it may have been replaced by a reconnect.
             _peers.TryRemove(new KeyValuePair<string, PeerContext>(fp, peer));
-            foreach (var m in _o.Modules)
+            foreach (var m in _options.Modules)
             {
                 try { m.OnPeerDisconnected(peer); }
                 catch (Exception e) { PhoneLinkLog.Error(m.CapabilityId + ".OnPeerDisconnected", e); }
@@ -360,7 +360,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         PairingRequested?.Invoke(req);
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct, req.CancelToken);
-        cts.CancelAfter(_o.PairingTimeout);
+        cts.CancelAfter(_options.PairingTimeout);
 
         var stop = Task.Delay(Timeout.Infinite, cts.Token);
         bool phoneConfirmed = false;
@@ -379,7 +379,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             }
             if (outcome == PairingOutcome.Paired)
             {
-                _o.Pins.Pin(new PinnedDevice { Fingerprint = peer.Id, Name = peer.Name, Model = peer.Model, App = peer.App });
+                _options.Pins.Pin(new PinnedDevice { Fingerprint = peer.Id, Name = peer.Name, Model = peer.Model, App = peer.App });
             }
             PhoneLinkLog.Info($"Pairing {outcome} for {peer.Name}");
             PairingFinished?.Invoke(req);
@@ -407,7 +407,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                     ? await Task.WhenAny(readTask, stop).ConfigureAwait(false)
                     : await Task.WhenAny(readTask, stop, req.DecisionTask).ConfigureAwait(false);
 
-                if (completed == (Task)stop)
+                if (completed == stop)
                     throw new OperationCanceledException();
                 if (completed == req.DecisionTask)
                 {
@@ -479,7 +479,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         var session = open.TryGetProperty("session", out var sp) && sp.ValueKind == JsonValueKind.String ? sp.GetString() : null;
 
         // Data channels never pair; only already pinned phones may open them.
-        if (!_o.Pins.IsPinned(fp))
+        if (!_options.Pins.IsPinned(fp))
         {
             PhoneLinkLog.Warn("open " + ch + " from unpinned peer refused");
             return;
@@ -498,7 +498,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
 
         int dot = ch.IndexOf('.');
         var cap = dot > 0 ? ch[..dot] : ch;
-        var module = _o.Modules.FirstOrDefault(m => m.CapabilityId == cap);
+        var module = _options.Modules.FirstOrDefault(m => m.CapabilityId == cap);
         if (module is null)
         {
             PhoneLinkLog.Warn("No module for channel " + ch);
@@ -509,12 +509,12 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         const string webcamChannel = "webcam.video";
         // The id falls back to 2 when absent; a declared number is cast to byte, so values above
         // 255 wrap, for example 258 becomes 2.
-        byte rid = ch == webcamChannel
+        byte id = ch == webcamChannel
             ? (byte)1
             : open.TryGetProperty("id", out var idp) && idp.ValueKind == JsonValueKind.Number
                 ? (byte)idp.GetInt32()
                 : (byte)2;
-        var channel = new LinkChannel(peer, conn, ch, session, rid);
+        var channel = new LinkChannel(peer, conn, ch, session, id);
         peer.AddChannel(channel);
 
         // The module stops on host shutdown or when the owning peer disconnects, whichever comes
