@@ -206,8 +206,6 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
 
     // ---- Input channel ----------------------------------------------------
 
-    const int FrameTextInput = 36, FrameReleaseAll = 37, FrameLaser = 38;
-
     public async Task OnChannelAsync(PeerContext peer, LinkChannel channel, CancellationToken ct)
     {
         if (channel.Name != "remote.input" || !_peers.TryGetValue(peer.Id, out var p)) return;
@@ -219,18 +217,18 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
                 if (f is null) break;
                 // Release-all is obeyed even while paused or with input turned off, so a phone can
                 // always lift keys it left held.
-                if (f.Value.Type == FrameReleaseAll) { p.Input.ReleaseAll(); continue; }
+                if (f.Value.Type == InputFrame.ReleaseAll) { p.Input.ReleaseAll(); continue; }
                 // The pause check comes before the laser and input checks. While paused, every
                 // frame except release-all is dropped.
                 if (S.Paused) continue;
-                if (f.Value.Type == FrameLaser) { LaserFrame(peer.Id, f.Value.Payload.Span); continue; }
+                if (f.Value.Type == InputFrame.Laser) { LaserFrame(peer.Id, f.Value.Payload.Span); continue; }
                 if (!S.IsAllowed("input")) continue;
                 try
                 {
                     if (!p.Input.Apply(f.Value.Type, f.Value.Payload.Span)) continue;
                     // Typed text is logged at most once a minute per phone. A typing burst of many
                     // frames leaves one line, not one per keystroke.
-                    if (f.Value.Type == FrameTextInput && _time.GetUtcNow() - p.LastTypedLog > TimeSpan.FromMinutes(1))
+                    if (f.Value.Type == InputFrame.Text && _time.GetUtcNow() - p.LastTypedLog > TimeSpan.FromMinutes(1))
                     {
                         p.LastTypedLog = _time.GetUtcNow();
                         Log(peer.Id, "\uE765", "Typed text", "Keyboard page", ActivityResult.Done, "Done");
@@ -578,8 +576,8 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
         {
             // The root is checked both lexically and resolved. This lets a root that is itself a
             // link still admit its own contents.
-            string r0 = Path.GetFullPath(root);   // syntactic — keeps the reparse point if root IS one
-            if (IsUnderRoot(full, r0) && IsUnderRoot(real, WindowsPc.ResolveRealPath(r0))) return real;
+            string fullRoot = Path.GetFullPath(root);   // syntactic — keeps the reparse point if root IS one
+            if (IsUnderRoot(full, fullRoot) && IsUnderRoot(real, WindowsPc.ResolveRealPath(fullRoot))) return real;
         }
         throw new ArgumentException("Not in an allowed folder");
     }
@@ -661,7 +659,7 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
         Log(fp, "\uE7E8", PowerName(a), detail, ActivityResult.Done, "Done", ActivityKind.Power);
         // Keys are released before the power action, because a held key would land in the lock or
         // sign-out screen.
-        ReleaseAllInput();          // a held key would land in the lock/sign-out screen
+        ReleaseAllInput();
         _pc.Power(a);
         return Reply.Done();
     }
@@ -799,12 +797,12 @@ public sealed class RemoteModule : IPhoneLinkModule, IPhoneLinkMessageHandler, I
             try
             {
                 var fg = _pc.Foreground();
-                string name = fg?.Item1 ?? "";
+                string name = fg?.Id ?? "";
                 // Only changes are broadcast. The timer callbacks are not serialised against each
                 // other.
                 if (name == _lastForeground) return;
                 _lastForeground = name;
-                Broadcast(new { t = "remote.foreground", name, exe = fg?.Item2 ?? "" });
+                Broadcast(new { t = "remote.foreground", name, exe = fg?.Label ?? "" });
             }
             catch (Exception e) { PhoneLinkLog.Debug("foreground: " + e.Message); }
         }, null, 500, 1000);
