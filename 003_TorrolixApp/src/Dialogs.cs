@@ -58,10 +58,10 @@ public static class Dialogs
         bool yes = false;
         // The lambdas capture w before it is assigned; this works because they only run from
         // button clicks, which can happen only after Shell has set w and ShowDialog is running.
-        var body2 = Build(title, body, action, () => { yes = true; w.Close(); }, () => w.Close());
+        var content = Build(title, body, action, () => { yes = true; w.Close(); }, () => w.Close());
         // An owner that isn't visible is dropped, so the dialog centres on the screen instead of
         // on a hidden window.
-        w = Shell(windowTitle, body2, 460, owner?.IsVisible == true ? owner : null);
+        w = Shell(windowTitle, content, 460, owner?.IsVisible == true ? owner : null);
         w.ShowDialog();
         return yes;
     }

@@ -400,17 +400,17 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
 
         // The network's name and category, read from Windows (Network List Manager).
         // Null when there's no network at all.
-        var (category, isPrivate) = NetworkCategory();
-        var netKnown = category is not null;
+        var (network, isPrivate) = NetworkCategory();
+        var netKnown = network is not null;
         if (!netKnown)
             list.Add(new Check(false, false, "This PC is not on a network",
                 "Connect to the same Wi‑Fi as the phone.", "Open network settings", "network"));
         else if (!isPrivate)
-            list.Add(new Check(false, false, $"Your Wi‑Fi \"{category}\" is set to Public",
+            list.Add(new Check(false, false, $"Your Wi‑Fi \"{network}\" is set to Public",
                 "Windows hides this PC from phones on Public networks. Set it to Private if this is your home or office Wi‑Fi.",
                 "Open network settings", "network"));
         else
-            list.Add(new Check(true, false, $"Your Wi‑Fi \"{category}\" is Private",
+            list.Add(new Check(true, false, $"Your Wi‑Fi \"{network}\" is Private",
                 "Phones on this Wi‑Fi can find this PC.", null, null));
 
         // Firewall rule read off Windows, not a guess.
@@ -437,10 +437,10 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
 
     // (name, private) of the network the PC is connected to; a null name when there is none.
     // Read via late-bound COM since dotnet has no projection.
-    private static (string? cat, bool isPrivate) NetworkCategory()
+    private static (string? name, bool isPrivate) NetworkCategory()
     {
         object? mgr = null, conns = null;
-        (string? cat, bool isPrivate)? found = null, virt = null;
+        (string? name, bool isPrivate)? found = null, virt = null;
         try
         {
             var t = Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"));
@@ -539,9 +539,9 @@ public sealed class Host : IUiActions, IPcUi, IAsyncDisposable
     }
 
     public void SetConnectNotice(bool on) { Settings.ConnectNotice = on; SaveSettings(); }
-    public void SetTheme(ThemeChoice t) { Settings.Theme = t; SaveSettings(); ((App)System.Windows.Application.Current).ApplyLook(); }
+    public void SetTheme(ThemeChoice t) { Settings.Theme = t; SaveSettings(); App.Current.ApplyLook(); }
 
-    public void SetLanguage(string lang) { Settings.Language = lang; SaveSettings(); ((App)System.Windows.Application.Current).ApplyLook(); }
+    public void SetLanguage(string lang) { Settings.Language = lang; SaveSettings(); App.Current.ApplyLook(); }
 
     public void AllowPairing(string fingerprint, string code)
     {

@@ -38,7 +38,6 @@ public sealed class LaserOverlay : Window
         Title = "Torrolix laser and pen";
 
         // Cover the whole virtual desktop.
-        _ = System.Windows.Forms.SystemInformation.VirtualScreen;
         WindowStartupLocation = WindowStartupLocation.Manual;
         // The device-to-WPF transform is only available once the window has a presentation source,
         // so the exact fit waits for Loaded.

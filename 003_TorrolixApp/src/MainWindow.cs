@@ -22,7 +22,7 @@ public sealed class MainWindow : Window
     /// just renders the sample scenario.
     /// </summary>
     private readonly Host? _host;
-    private readonly ContentControl _host2 = new();
+    private readonly ContentControl _pageHost = new();
     private readonly StackPanel _nav = new();
     private readonly Grid _root = new();
     /// <summary>
@@ -58,7 +58,7 @@ public sealed class MainWindow : Window
         var dock = new DockPanel();
         dock.Children.Add(_nav);
         _root.Children.Add(dock);
-        var content = new Border { Padding = new Thickness(28, 24, 28, 24), Child = _host2 };
+        var content = new Border { Padding = new Thickness(28, 24, 28, 24), Child = _pageHost };
         Grid.SetColumn(content, 1);
         _root.Children.Add(content);
         _root.SetResourceReference(Panel.BackgroundProperty, "BgBrush");
@@ -89,8 +89,8 @@ public sealed class MainWindow : Window
             {
                 // Closing only really closes when the app is quitting or ForceClose was called;
                 // otherwise it hides to the tray and the window lives on.
-                if (((App)System.Windows.Application.Current).Quitting || _forceClose) return;
-                e.Cancel = true; Hide(); ((App)System.Windows.Application.Current).ClosedToTray();
+                if (App.Current.Quitting || _forceClose) return;
+                e.Cancel = true; Hide(); App.Current.ClosedToTray();
             };
             // Runs only on a real close: stops pairing, unhooks from host changes and stops the
             // timer, so nothing still targets a closed window.
@@ -107,9 +107,8 @@ public sealed class MainWindow : Window
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
             var pages = new[] { "phones", "add", "allow", "fix", "settings" };
-            var key = e.Key;
             // Ctrl+1 to Ctrl+5 map in order to the five sidebar pages; Ctrl+3 opens "allow".
-            if (key is >= Key.D1 and <= Key.D5) { Go(pages[(int)e.Key - (int)Key.D1]); e.Handled = true; }
+            if (e.Key is >= Key.D1 and <= Key.D5) { Go(pages[(int)e.Key - (int)Key.D1]); e.Handled = true; }
         }
         if (e.Key == Key.F5) Refresh();
     }
@@ -214,7 +213,7 @@ public sealed class MainWindow : Window
     {
         // Keep scroll offset across refreshes; don't restore on user navigation so each page
         // starts at the top.
-        var offsets = keepState ? Scrolls(_host2).Select(sv => sv.VerticalOffset).ToList() : new List<double>();
+        var offsets = keepState ? Scrolls(_pageHost).Select(sv => sv.VerticalOffset).ToList() : new List<double>();
         // Restore keyboard focus after re-render (lists must not lose focus while refreshing).
         string? focus = keepState && Keyboard.FocusedElement is FrameworkElement f
                         && IsAncestorOf(f) ? AutomationProperties.GetName(f) : null;
@@ -225,7 +224,7 @@ public sealed class MainWindow : Window
         BuildNav();
         // 56 is the content border's left and right padding, 28 + 28.
         double contentWidth = width - _navCol.Width.Value - 56;
-        _host2.Content = Page switch
+        _pageHost.Content = Page switch
         {
             "add" => Pages.AddPhone(S, contentWidth, Go),
             "allow" => Pages.Allowed(S, contentWidth, Go),
@@ -238,19 +237,19 @@ public sealed class MainWindow : Window
         // When the user navigates, the page starts at the top and nothing is restored.
         if (!keepState) return;
         // Content was just rebuilt, so defer the restore until after layout.
-        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, (System.Action)(() =>
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
         {
-            var scrolls = Scrolls(_host2).ToList();
+            var scrolls = Scrolls(_pageHost).ToList();
             // When the number of viewers changed, only the matching leading ones get their offset
             // back.
             for (int i = 0; i < Math.Min(scrolls.Count, offsets.Count); i++)
                 scrolls[i].ScrollToVerticalOffset(offsets[i]);
             if (focus is not null && focus.Length > 0)
             {
-                var el = FindByName(_host2, focus);
+                var el = FindByName(_pageHost, focus);
                 if (el is not null) el.Focus();
             }
-        }));
+        });
     }
 
     private static IEnumerable<ScrollViewer> Scrolls(DependencyObject root)
@@ -293,21 +292,20 @@ public sealed class MainWindow : Window
         var brand = Ui.Row(Pages.Logo(26), _compact ? (UIElement)new FrameworkElement() : Ui.M(Ui.T("Torrolix", "Body", 17, FontWeights.Bold), 10, 0, 0, 0));
         brand.Margin = new Thickness(_compact ? 9 : 8, 0, 0, 18);
         // Forces left-to-right so the logo and name stay grouped even in RTL layouts.
-        brand.FlowDirection = System.Windows.FlowDirection.LeftToRight;      // logo + name stay grouped even in RTL
+        brand.FlowDirection = System.Windows.FlowDirection.LeftToRight;
         brand.HorizontalAlignment = Loc.Arabic ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left;
         _nav.Children.Add(brand);
-        foreach (var (k, icon, label) in items)
+        foreach (var (page, icon, label) in items)
         {
             var item = new RadioButton
             {
                 Style = Ui.S("NavItem"), GroupName = "nav",
-                IsChecked = Page == k,
+                IsChecked = Page == page,
                 Content = Ui.Row(Ui.Icon(icon, 16), _compact ? (UIElement)new FrameworkElement() : Ui.M(Ui.T(label), 12, 0, 0, 0)),
             };
             // In compact mode the items show icons only, so the name and tooltip carry the label.
-            AutomationProperties.SetName(item, Loc.Tr(label));   // icon-only in compact mode
+            AutomationProperties.SetName(item, Loc.Tr(label));
             if (_compact) item.ToolTip = Loc.Tr(label);
-            string page = k;
             // The check on Page stops the loop when BuildNav creates an already-checked item
             // during Go.
             item.Checked += (_, _) => { if (Page != page) Go(page); };
@@ -340,7 +338,7 @@ public sealed class MainWindow : Window
         Activate();
         // Setting Topmost on then off brings the window to the front past focus-stealing
         // prevention without leaving it always on top.
-        Topmost = true; Topmost = false;           // bring to front past focus-stealing prevention
+        Topmost = true; Topmost = false;
         Focus();
     }
 }

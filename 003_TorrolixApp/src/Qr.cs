@@ -16,7 +16,7 @@ public static class Qr
         // A payload of length zero is swapped for " ", so the generator always receives at least
         // one character.
         using var gen = new QRCodeGenerator();
-        // Error correction level M; an empty payload is replaced by a single space.
+        // Error correction level M.
         var qrPng = new PngByteQRCode(gen.CreateQrCode(text.Length == 0 ? " " : text, QRCodeGenerator.ECCLevel.M))
             .GetGraphic(10, new byte[] { 0x15, 0x18, 0x1c }, new byte[] { 0xff, 0xff, 0xff }, drawQuietZones: true);
         var pb = new BitmapImage(); pb.BeginInit(); pb.StreamSource = new MemoryStream(qrPng);

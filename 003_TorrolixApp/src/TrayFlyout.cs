@@ -26,7 +26,7 @@ public sealed class TrayFlyout : Window
         // Placed near the right edge, or the left edge for Arabic, with a 12-pixel gap.
         Left = Loc.Arabic ? wa.Left + 12 : wa.Right - Width - 12;
         // A first guess only; SizeChanged sets Top once the real height is known.
-        Top = wa.Bottom - 330;       // approximate; corrected on first show
+        Top = wa.Bottom - 330;
         // late size refinement (arabic text etc): anchor near the work-area BOTTOM CORNER so
         // it always opens inside the visible screen when the tray icon sits at the bottom-right.
         void Snap() => Top = SystemParameters.WorkArea.Bottom - ActualHeight - 2;   // tuck just above the taskbar
